@@ -1,0 +1,91 @@
+using BookmarksManager;
+using System;
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace Say
+{
+    public partial class FavoriteBar : UserControl
+    {
+        private string savePath;
+
+        public FavoriteBar()
+        {
+            InitializeComponent();
+            // Bookmarks live in the user's local application data folder, not in the documents
+            // folder.
+            string appPath = Path.Combine(Environment.GetEnvironmentVariable("localappdata"), "Say");
+            savePath = Path.Combine(appPath, "bookmarks.html");
+            try
+            {
+                Read();
+            }
+            catch { }
+        }
+        private void OnAddButtonClick(object sender, RoutedEventArgs e)
+        {
+            var b = new FavoriteDialog();
+            if (b.ShowDialog() == true)
+            {
+                AddFavorite(b.BookmarkLink);
+            }
+        }
+        private void AddFavorite(BookmarkLink bl)
+        {
+            var fav = new Favorite(bl);
+            tbrFavorite.Items.Add(fav);
+        }
+        public void Write()
+        {
+            var bf = new BookmarkFolder();
+            // Every toolbar item must be a Favorite, or the cast throws.
+            foreach (Favorite item in tbrFavorite.Items)
+            {
+                bf.Add(item.BookmarkLink);
+            }
+            var w = new NetscapeBookmarksWriter(bf);
+            var f = new FileInfo(savePath);
+            f.Directory.Create();
+            // OpenWrite does not truncate, so an old longer file would leave trailing bytes;
+            // deleting it first avoids that.
+            if (f.Exists) f.Delete();
+
+            using (var outputStream = System.IO.File.OpenWrite(savePath))
+            {
+                w.Write(outputStream);
+            }
+        }
+        public void Read()
+        {
+            BookmarkFolder bf = new BookmarkFolder();
+            using (var outputStream = File.OpenRead(savePath))
+            {
+                bf = new NetscapeBookmarksReader().Read(outputStream);
+            }
+            // Every item read is cast to a link, so a file with folders would throw here and the
+            // constructor would swallow it.
+            foreach (var item in bf.AllItems)
+                AddFavorite((BookmarkLink)item);
+        }
+
+
+        private void tbrFavorite_Loaded(object sender, RoutedEventArgs e)
+        {
+            ToolBar toolBar = sender as ToolBar;
+            // Hides the overflow arrow and removes the panel margin so favourites fill the bar;
+            // the parts are absent from some themes, hence the null checks.
+            var overflowGrid = toolBar.Template.FindName("OverflowGrid", toolBar) as FrameworkElement;
+            if (overflowGrid != null)
+            {
+                overflowGrid.Visibility = Visibility.Collapsed;
+            }
+
+            var mainPanelBorder = toolBar.Template.FindName("MainPanelBorder", toolBar) as FrameworkElement;
+            if (mainPanelBorder != null)
+            {
+                mainPanelBorder.Margin = new Thickness();
+            }
+        }
+    }
+}
