@@ -271,6 +271,8 @@ namespace Valnotor
 
             ini = new IniFile("bn.ini");
             InitializeComponent();
+            battery.Tick += BatteryTick;
+            controlPanel.ResolutionChange += ResolutionChange;
             Title = "북눈 " + VERSION;
             initialTitle = Title;
 
@@ -913,9 +915,9 @@ namespace Valnotor
         {
             Native.UsbCamera.PropertyItems.Property prop = this.camera.Properties[Native.DirectShow.CameraControlProperty.Focus];
             trace(prop.ToString());
-            this.focusMin = prop.Min;
-            this.focusMax = prop.Max;
-            this.focusStep = prop.Step;
+            this.focus_min = prop.Min;
+            this.focus_max = prop.Max;
+            this.focus_step = prop.Step;
             this.focus_current = this.FOCUS_MIN;
             focus_set_auto();
             // The default focus box is centred in the frame. Example: 2592x1944 with a 194 box

@@ -9,6 +9,12 @@ using Newtonsoft.Json.Linq;
 
 namespace Valnotor
 {
+    enum ServerResult { OK, AlreadyStarted, Invalid_IP }
+
+    delegate void ServerConnectedCallback(bool connected, int error_code);
+
+    delegate void ServerUpdateCallback(bool update, string new_ver, string url, string notice);
+
     /// <summary>
     /// Keeps one TCP link to the update server on a background thread and hands received frames to
     /// a second reader thread. All state is static, so there is a single link per process.

@@ -13,6 +13,15 @@ namespace System.Windows.Controls
 			set => Rectangle.StrokeThickness = value;
 		}
 
+		/// <summary>
+		/// Forwards to the inner Rectangle, like StrokeThickness.
+		/// </summary>
+		public Media.Brush Stroke
+		{
+			get => Rectangle.Stroke;
+			set => Rectangle.Stroke = value;
+		}
+
 		public ShotRectangle()
 		{
 			InitializeComponent();
