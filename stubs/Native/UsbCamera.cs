@@ -76,8 +76,6 @@ namespace Native
 		public void Release()
 		{
 			stopwatch.Stop();
-			page?.Dispose();
-			page = null;
 		}
 
 		public uint GetUpdateCount() => (uint)(stopwatch.Elapsed.TotalSeconds * FramesPerSecond);
@@ -87,15 +85,21 @@ namespace Native
 		public int GetLockFailCount() => 0;
 
 		/// <summary>
-		/// A new frame each call: the test page with the frame number written on it.
+		/// A new frame each call: the test page with the frame number written on it. Locked, as
+		/// the camera loop and the focus sweep both take frames.
 		/// </summary>
 		public Bitmap GetBitmap()
 		{
-			Bitmap frame = page.Clone(new Rectangle(Point.Empty, page.Size), PixelFormat.Format24bppRgb);
-			using (Graphics g = Graphics.FromImage(frame))
-			using (Font font = new Font(FontFamily.GenericMonospace, page.Height / 40f))
+			Size size = format.Size;
+			Bitmap frame;
+			lock (page)
 			{
-				g.DrawString("frame " + GetUpdateCount(), font, Brushes.DarkRed, page.Width / 20f, page.Height / 20f);
+				frame = page.Clone(new Rectangle(Point.Empty, size), PixelFormat.Format24bppRgb);
+			}
+			using (Graphics g = Graphics.FromImage(frame))
+			using (Font font = new Font(FontFamily.GenericMonospace, size.Height / 40f))
+			{
+				g.DrawString("frame " + GetUpdateCount(), font, Brushes.DarkRed, size.Width / 20f, size.Height / 20f);
 			}
 			return frame;
 		}
