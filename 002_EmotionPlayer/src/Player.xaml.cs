@@ -253,11 +253,11 @@ namespace EmotionPlayer
                     break;
 
                 case Key.MediaPlayPause:
-                case Key.MediaStop:
                 case Key.P:
                     SwitchPlay();
                     break;
                     
+                case Key.MediaStop:
                 case Key.S:
                 case Key.W:
                     Stop();

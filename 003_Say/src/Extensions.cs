@@ -90,6 +90,13 @@ namespace Say
                         return false;
                     case ':':
                         return false;
+                    case '*':
+                    case '?':
+                    case '"':
+                    case '<':
+                    case '>':
+                    case '|':
+                        return false;
                 }
             }
 

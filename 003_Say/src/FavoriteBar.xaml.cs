@@ -1,6 +1,7 @@
 using BookmarksManager;
 using System;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -63,10 +64,9 @@ namespace Say
             {
                 bf = new NetscapeBookmarksReader().Read(outputStream);
             }
-            // Every item read is cast to a link, so a file with folders would throw here and the
-            // constructor would swallow it.
-            foreach (var item in bf.AllItems)
-                AddFavorite((BookmarkLink)item);
+            // Only links are shown; other items, such as folders, are skipped.
+            foreach (var item in bf.AllItems.OfType<BookmarkLink>())
+                AddFavorite(item);
         }
 
 

@@ -82,10 +82,17 @@ public partial class Notepad : UserControl
         var ofd = new OpenFileDialog { Filter = FILTER };
         if (ofd.ShowDialog() == true)
         {
-            var allText = File.ReadAllText(ofd.FileName);
-            richTextBox.SetText(allText);
-            // Set only after the read succeeds, so a failed read keeps the previous file.
-            currentFile = ofd.FileName;
+            try
+            {
+                var allText = File.ReadAllText(ofd.FileName);
+                richTextBox.SetText(allText);
+                // Set only after the read succeeds, so a failed read keeps the previous file.
+                currentFile = ofd.FileName;
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
     }
 
@@ -99,7 +106,14 @@ public partial class Notepad : UserControl
         }
         if (sfd.ShowDialog() == true)
         {
-            File.WriteAllText(sfd.FileName, richTextBox.GetText());
+            try
+            {
+                File.WriteAllText(sfd.FileName, richTextBox.GetText());
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+            {
+                MessageBox.Show(ex.Message);
+            }
         }
     }
 

@@ -39,6 +39,25 @@ namespace Valnotor.Tests
             return buffer;
         }
 
+        // Reads the ID frame that opens each link: BN header, version 1, type 1, body length = JSON
+        // + its zero byte.
+        private static NetworkStream Accepted(TcpClient client)
+        {
+            NetworkStream stream = client.GetStream();
+            stream.ReadTimeout = (int)Wait.TotalMilliseconds;
+            byte[] header = ReadExactly(stream, 16);
+            Assert.Equal("BN", Encoding.ASCII.GetString(header, 0, 2));
+            Assert.Equal(new byte[] { 0, 1, 0, 1 }, new[] { header[2], header[3], header[4], header[5] });
+            int bodyLength = header[6] << 24 | header[7] << 16 | header[8] << 8 | header[9];
+            byte[] body = ReadExactly(stream, bodyLength);
+            Assert.Equal(0, body[bodyLength - 1]);
+            JObject id = JObject.Parse(Encoding.UTF8.GetString(body, 0, bodyLength - 1));
+            Assert.Equal("ID", (string)id["code"]);
+            Assert.Equal("BN-SERIAL", (string)id["data"]["serial"]);
+            Assert.Equal("3.10", (string)id["data"]["ver"]);
+            return stream;
+        }
+
         private static T Take<T>(BlockingCollection<T> queue)
         {
             Assert.True(queue.TryTake(out T item, Wait), "no callback came");
@@ -57,6 +76,7 @@ namespace Valnotor.Tests
 
             Assert.Equal(ServerResult.Invalid_IP, Server.ConnectStart("not a host!", 1, "3.10", "S", onConnected, onUpdate));
 
+            byte[] ok = Frame("{\"code\":\"ID\",\"result\":\"OK\"}");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
@@ -67,23 +87,9 @@ namespace Valnotor.Tests
 
                 using (TcpClient client = listener.AcceptTcpClient())
                 {
-                    NetworkStream stream = client.GetStream();
-                    stream.ReadTimeout = (int)Wait.TotalMilliseconds;
-
-                    // The ID frame: BN header, version 1, type 1, body length = JSON + its zero byte.
-                    byte[] header = ReadExactly(stream, 16);
-                    Assert.Equal("BN", Encoding.ASCII.GetString(header, 0, 2));
-                    Assert.Equal(new byte[] { 0, 1, 0, 1 }, new[] { header[2], header[3], header[4], header[5] });
-                    int bodyLength = header[6] << 24 | header[7] << 16 | header[8] << 8 | header[9];
-                    byte[] body = ReadExactly(stream, bodyLength);
-                    Assert.Equal(0, body[bodyLength - 1]);
-                    JObject id = JObject.Parse(Encoding.UTF8.GetString(body, 0, bodyLength - 1));
-                    Assert.Equal("ID", (string)id["code"]);
-                    Assert.Equal("BN-SERIAL", (string)id["data"]["serial"]);
-                    Assert.Equal("3.10", (string)id["data"]["ver"]);
+                    NetworkStream stream = Accepted(client);
                     Assert.True(Take(connected));
 
-                    byte[] ok = Frame("{\"code\":\"ID\",\"result\":\"OK\"}");
                     stream.Write(ok, 0, ok.Length);
                     Assert.Equal("False|||", Take(updates));
 
@@ -91,10 +97,36 @@ namespace Valnotor.Tests
                     stream.Write(update, 0, update.Length);
                     Assert.Equal("True|3.11|http://127.0.0.1/d|fixes", Take(updates));
 
+                    // Malformed JSON and an update answer without data are thrown away; the link stays.
+                    foreach (string json in new[] { "{\"code\":", "{\"code\":\"ID\",\"result\":\"UPDATE\"}" })
+                    {
+                        byte[] broken = Frame(json);
+                        stream.Write(broken, 0, broken.Length);
+                    }
+                    stream.Write(ok, 0, ok.Length);
+                    Assert.Equal("False|||", Take(updates));
+
                     // A bad header closes the link.
                     byte[] bad = Frame("{}", "XX");
                     stream.Write(bad, 0, bad.Length);
                     Assert.False(Take(connected));
+                }
+
+                // The link drops in the middle of a frame; the next link starts on a fresh frame.
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = Accepted(client);
+                    Assert.True(Take(connected));
+                    byte[] partial = Frame(new string(' ', 100));
+                    stream.Write(partial, 0, 21);
+                }
+                Assert.False(Take(connected));
+                using (TcpClient client = listener.AcceptTcpClient())
+                {
+                    NetworkStream stream = Accepted(client);
+                    Assert.True(Take(connected));
+                    stream.Write(ok, 0, ok.Length);
+                    Assert.Equal("False|||", Take(updates));
                 }
             }
             finally

@@ -615,8 +615,9 @@ namespace Valnotor
             }
             catch (COMException)
             {
-                // A COM error while applying video defaults drops this camera. The next loop
-                // iteration searches for it again.
+                // A COM error while applying video defaults releases and drops this camera. The
+                // next loop iteration searches for it again.
+                this.camera.Release();
                 this.camera = null;
                 this.isCameraWorking = false;
                 return;
@@ -681,10 +682,11 @@ namespace Valnotor
             }
 
             // A resolution change keeps the already chosen camera index and only restarts it with
-            // the new format.
+            // the new format. The old camera is released first, so the restart can open the device.
             if (this.isResolutionChange && this.cameraIndex != -1)
             {
                 this.isResolutionChange = false;
+                this.camera_stop();
             }
             else
             {
@@ -860,7 +862,9 @@ namespace Valnotor
                 // unrotated coordinates like the stored selection.
                 if (filter_rotate_angle != 0)
                 {
-                    bitmap = filter_rotate.Apply(bitmap);
+                    Bitmap unrotated = bitmap;
+                    bitmap = filter_rotate.Apply(unrotated);
+                    unrotated.Dispose();
                 }
 
                 BitmapImage bitmap_image;
@@ -886,8 +890,11 @@ namespace Valnotor
                     prop.GetValue();
                     focus_reset_thread_stopwatch.Restart();    // reset for 10 minute
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
+                    // A software focus run stops, as its contrast samples would not match the focus.
+                    trace("[FCS] focus write failed : " + e.Message);
+                    this.focus_running = false;
                 }
             }
         }
@@ -1090,6 +1097,7 @@ namespace Valnotor
                     // right down corner
                     g.DrawLine(pen, focus1_x + focus1_width, focus1_y + focus1_height, focus1_x + focus1_width, focus1_y + focus1_height - focus_ui_line_size);
                     g.DrawLine(pen, focus1_x + focus1_width, focus1_y + focus1_height, focus1_x + focus1_width - focus_ui_line_size, focus1_y + focus1_height);
+                    pen.Dispose();
 
                 }
             }
@@ -1627,7 +1635,12 @@ namespace Valnotor
                     byte[] bytes;
                     // The crop is taken from the stored raw frame and rotated to match what is
                     // shown on screen.
-                    using (Bitmap crop = this.crop_bitmap.Clone(cropArea, this.crop_bitmap.PixelFormat))
+                    Bitmap cropped;
+                    lock(crop_bitmap_lock)
+                    {
+                        cropped = this.crop_bitmap.Clone(cropArea, this.crop_bitmap.PixelFormat);
+                    }
+                    using (Bitmap crop = cropped)
                     {
                         if (filter_rotate_angle != 0)
                         {
@@ -1691,7 +1704,9 @@ namespace Valnotor
 
                     if (filter_rotate_angle != 0)
                     {
-                        cropped = filter_rotate.Apply(cropped);
+                        Bitmap unrotated = cropped;
+                        cropped = filter_rotate.Apply(unrotated);
+                        unrotated.Dispose();
                     }
 
                     cropped.Save(saveFileDialog.FileName, ImageFormat.Png);
@@ -1715,11 +1730,14 @@ namespace Valnotor
 
                 if (filter_rotate_angle != 0)
                 {
-                    cropped = filter_rotate.Apply(cropped);
+                    Bitmap unrotated = cropped;
+                    cropped = filter_rotate.Apply(unrotated);
+                    unrotated.Dispose();
                 }
 
                 MemoryStream ms = new MemoryStream();
                 cropped.Save(ms, ImageFormat.Bmp);
+                ms.Position = 0;
                 BitmapImage bitmap_image = new BitmapImage();
                 bitmap_image.BeginInit();
                 bitmap_image.StreamSource = ms;

@@ -292,6 +292,9 @@ namespace Valnotor
         {
             int from = 0;
             int size = RX_BUFSIZE;
+            // A frame left partial by an earlier connection is thrown away.
+            rx_total_len = 0;
+            rx_header_received = false;
             rx_thread_started = true;
             while (true)
             {
@@ -300,10 +303,15 @@ namespace Valnotor
                     if (!server_connected || thread_stop_flag)
                     {
                         log_info("terminating rx_thread");
+                        // A stop while connected closes the link here, where no read is running.
+                        if (thread_stop_flag)
+                        {
+                            close_connection(0);
+                        }
                         break;
                     }
                     // With ReadTimeout set, Read throws IOException after 100 ms without data. The
-                    // empty catch swallows this, so the loop rechecks the exit conditions.
+                    // catch swallows this timeout, so the loop rechecks the exit conditions.
                     int len = stream.Read(rx_buffer, from, size);
                     // A zero-length read means the peer closed the connection.
                     if (len == 0)
@@ -319,8 +327,17 @@ namespace Valnotor
                         break;
                     }
                 }
-                catch (System.IO.IOException)
+                catch (System.IO.IOException e)
                 {
+                    // A timeout reports TimedOut, or WouldBlock on some runtimes. Any other error
+                    // means the link is lost, so it is closed and the main loop reconnects.
+                    SocketError error = (e.InnerException as SocketException)?.SocketErrorCode ?? SocketError.SocketError;
+                    if (error != SocketError.TimedOut && error != SocketError.WouldBlock)
+                    {
+                        log_error("stream.Read() failed ({0})", e.Message);
+                        close_connection(0);
+                        break;
+                    }
                 }
                 catch (ObjectDisposedException)
                 {
@@ -395,7 +412,7 @@ namespace Valnotor
 
         /// <summary>
         /// Only type 1 with code "ID" is acted on. The body is decoded as UTF-8 straight after the
-        /// 16-byte header.
+        /// 16-byte header. A body that is not the expected JSON is logged and thrown away.
         /// </summary>
         static void process_pdu(int type, byte[] buffer, int body_len)
         {
@@ -404,6 +421,7 @@ namespace Valnotor
             switch (type)
             {
                 case 1:
+                    try
                     {
                         JObject obj = JObject.Parse(json);
                         string code = (string)obj["code"];
@@ -428,6 +446,10 @@ namespace Valnotor
                         {
                             log_error("unhandled code {0}", code);
                         }
+                    }
+                    catch (Exception e)
+                    {
+                        log_error("invalid body - throw away ({0})", e.Message);
                     }
                     break;
 

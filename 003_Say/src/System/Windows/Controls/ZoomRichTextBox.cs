@@ -21,10 +21,11 @@ namespace System.Windows.Controls
                 case Key.Add:
                 case Key.OemPlus:
                     // Equality, not a flag test, so Ctrl+Shift+plus or Ctrl+Alt+plus does not
-                    // zoom.
+                    // zoom. The key is handled, so the box's own Ctrl+plus subscript does not run.
                     if(e.KeyboardDevice.Modifiers == ModifierKeys.Control)
                     {
                         ZoomIn();
+                        e.Handled = true;
                     }
                     break;
                 case Key.Subtract:
