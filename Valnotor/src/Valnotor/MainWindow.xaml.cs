@@ -86,9 +86,6 @@ namespace Valnotor
         private int FOCUS_MAX;
         private bool focus_running;
         private int  focus_current;
-        private int  focusMin;
-        private int  focusMax;
-        private int  focusStep;
         private int  focusAreaX;
         private int  focusAreaY;
         private double focus_best;
@@ -287,7 +284,7 @@ namespace Valnotor
             trace("[INIT] VALNOTOR "+ VERSION + ") 230719");
 
             //Resolution < Window + Application + Resolution(high/low) + Crop(30,60)
-            trace("[INIT] I NI Setting Load...");
+            trace("[INIT] INI Setting Load...");
             ini_window_size_load();
             ini_window_location_load();
             ini_window_state_load();
@@ -929,8 +926,8 @@ namespace Valnotor
             focus_set_auto();
             // The default focus box is centred in the frame. Example: 2592x1944 with a 194 box
             // gives 1199, 875.
-            focus1_x = (int)(System.Convert.ToInt32(this.frame_width / 2) - (this.focus1_width / 2));
-            focus1_y = (int)(System.Convert.ToInt32(this.frame_height / 2) - (this.focus1_height / 2));
+            focus1_x = this.frame_width / 2 - this.focus1_width / 2;
+            focus1_y = this.frame_height / 2 - this.focus1_height / 2;
             focus_set_single();
         }
 
@@ -1144,7 +1141,7 @@ namespace Valnotor
             // true means a start at FOCUS_MIN and a sweep upward. Example: with 70..400 and a
             // current value of 300, dist_from_min is 230 and dist_from_max is 100, so the sweep
             // starts at 70.
-            this.focus_updown = dist_from_min >= dist_from_max ? true : false;
+            this.focus_updown = dist_from_min >= dist_from_max;
             this.focus_current = this.focus_updown ? this.FOCUS_MIN : this.FOCUS_MAX;
             this.SetFocus(focus_current);
 
@@ -1404,7 +1401,7 @@ namespace Valnotor
 
                 this.VideoButtons.Visibility = Visibility.Hidden;
                 this.cropButtons.Visibility = Visibility.Visible;
-                this.rectangle1.Visibility = Visibility.Hidden;
+                this.cropRectangle.Visibility = Visibility.Hidden;
 
                 this.cropStudyButton.Cursor = System.Windows.Input.Cursors.Arrow;
                 this.lensButton.Cursor = System.Windows.Input.Cursors.Arrow;
@@ -1422,7 +1419,7 @@ namespace Valnotor
 
             this.VideoButtons.Visibility = Visibility.Visible;
             this.cropButtons.Visibility = Visibility.Hidden;
-            this.rectangle1.Visibility = Visibility.Hidden;
+            this.cropRectangle.Visibility = Visibility.Hidden;
 
             // other things
             this.MenuGrid.IsEnabled = true;
@@ -1455,7 +1452,7 @@ namespace Valnotor
 
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        this.rectangle1.Visibility = Visibility.Hidden;
+                        this.cropRectangle.Visibility = Visibility.Hidden;
                     }));
 
                 }
@@ -1512,52 +1509,52 @@ namespace Valnotor
 
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
-                this.rectangle1.Visibility = Visibility.Visible;
+                this.cropRectangle.Visibility = Visibility.Visible;
 
                 #region rotate_UI
                 switch (this.rotateNum)
                 {
                     case 0:
-                        canvas1.Width = frame_width;
-                        canvas1.Height = frame_height;
-                        rectangle1.Width = draw_end_x - draw_start_x;
-                        rectangle1.Height = draw_end_y - draw_start_y;
-                        System.Windows.Controls.Canvas.SetLeft(rectangle1, draw_start_x);
-                        System.Windows.Controls.Canvas.SetTop(rectangle1, draw_start_y);
+                        cropCanvas.Width = frame_width;
+                        cropCanvas.Height = frame_height;
+                        cropRectangle.Width = draw_end_x - draw_start_x;
+                        cropRectangle.Height = draw_end_y - draw_start_y;
+                        System.Windows.Controls.Canvas.SetLeft(cropRectangle, draw_start_x);
+                        System.Windows.Controls.Canvas.SetTop(cropRectangle, draw_start_y);
                         // The stroke is set so it draws about one screen pixel wide. Frame pixels
                         // per screen pixel are divided by the zoom. Example: 2592 frame pixels in
                         // 1296 screen pixels at zoom 2 gives 2592 / 1296 / 2 = 1.
-                        rectangle1.StrokeThickness = frame_width / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
+                        cropRectangle.StrokeThickness = frame_width / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
                         break;
                     // At 90 and 270 the canvas takes the frame's height as its width. The
                     // selection's x range becomes its height, and its position is mirrored to
                     // follow the image rotation.
                     case 90:
-                        canvas1.Width = frame_height;
-                        canvas1.Height = frame_width;
-                        rectangle1.Height = draw_end_x - draw_start_x;
-                        rectangle1.Width = draw_end_y - draw_start_y;
-                        System.Windows.Controls.Canvas.SetLeft(rectangle1, draw_start_y);
-                        System.Windows.Controls.Canvas.SetTop(rectangle1, (frame_width - draw_end_x));
-                        rectangle1.StrokeThickness = frame_height / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
+                        cropCanvas.Width = frame_height;
+                        cropCanvas.Height = frame_width;
+                        cropRectangle.Height = draw_end_x - draw_start_x;
+                        cropRectangle.Width = draw_end_y - draw_start_y;
+                        System.Windows.Controls.Canvas.SetLeft(cropRectangle, draw_start_y);
+                        System.Windows.Controls.Canvas.SetTop(cropRectangle, (frame_width - draw_end_x));
+                        cropRectangle.StrokeThickness = frame_height / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
                         break;
                     case 180:
-                        canvas1.Width = frame_width;
-                        canvas1.Height = frame_height;
-                        rectangle1.Width = draw_end_x - draw_start_x;
-                        rectangle1.Height = draw_end_y - draw_start_y;
-                        System.Windows.Controls.Canvas.SetLeft(rectangle1, (frame_width - draw_end_x));
-                        System.Windows.Controls.Canvas.SetTop(rectangle1, (frame_height - draw_end_y));
-                        rectangle1.StrokeThickness = frame_width / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
+                        cropCanvas.Width = frame_width;
+                        cropCanvas.Height = frame_height;
+                        cropRectangle.Width = draw_end_x - draw_start_x;
+                        cropRectangle.Height = draw_end_y - draw_start_y;
+                        System.Windows.Controls.Canvas.SetLeft(cropRectangle, (frame_width - draw_end_x));
+                        System.Windows.Controls.Canvas.SetTop(cropRectangle, (frame_height - draw_end_y));
+                        cropRectangle.StrokeThickness = frame_width / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
                         break;
                     case 270:
-                        canvas1.Width = frame_height;
-                        canvas1.Height = frame_width;
-                        rectangle1.Height = draw_end_x - draw_start_x;
-                        rectangle1.Width = draw_end_y - draw_start_y;
-                        System.Windows.Controls.Canvas.SetLeft(rectangle1, (frame_height - draw_end_y));
-                        System.Windows.Controls.Canvas.SetTop(rectangle1, draw_start_x);
-                        rectangle1.StrokeThickness = frame_height / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
+                        cropCanvas.Width = frame_height;
+                        cropCanvas.Height = frame_width;
+                        cropRectangle.Height = draw_end_x - draw_start_x;
+                        cropRectangle.Width = draw_end_y - draw_start_y;
+                        System.Windows.Controls.Canvas.SetLeft(cropRectangle, (frame_height - draw_end_y));
+                        System.Windows.Controls.Canvas.SetTop(cropRectangle, draw_start_x);
+                        cropRectangle.StrokeThickness = frame_height / this.videoPlayer.ActualWidth / this.scaleTransform.ScaleX;
                         break;
                 }
                 #endregion
@@ -2021,7 +2018,7 @@ namespace Valnotor
             switch (contrast)
             {
                 case -2:
-                    set_value = 00;
+                    set_value = 0;
                     break;
                 case -1:
                     set_value = 16;
@@ -2085,17 +2082,17 @@ namespace Valnotor
 
             // This loop walks each row left to right and adds the colour difference between every
             // pixel and the one to its right.
-            for (int f = 0; f < bitmap.Height - 1; f++)
+            for (int j = 0; j < bitmap.Height - 1; j++)
             {
-                byte* src = (byte*)(imgInData.Scan0) + (imgInData.Stride) * f;
+                byte* src = (byte*)(imgInData.Scan0) + (imgInData.Stride) * j;
 
                 pb = src[0];
                 pg = src[1];
                 pr = src[2];
 
-                for (int e = 0; e < bitmap.Width - 1; ++e)
+                for (int i = 0; i < bitmap.Width - 1; ++i)
                 {
-                    byte* dst = (byte*)(imgInData.Scan0) + (imgInData.Stride) * f + ((e + 1) * 3);
+                    byte* dst = (byte*)(imgInData.Scan0) + (imgInData.Stride) * j + ((i + 1) * 3);
 
                     ob = dst[0];
                     og = dst[1];
@@ -2254,8 +2251,8 @@ namespace Valnotor
                     {
                         return;
                     }
-                    this.crop_last_x = System.Convert.ToInt32(x);
-                    this.crop_last_y = System.Convert.ToInt32(y);
+                    this.crop_last_x = x;
+                    this.crop_last_y = y;
 
                     this.crop_drag = true;
                 }
@@ -2263,7 +2260,7 @@ namespace Valnotor
                 {
                     this.crop_select_move = true;
                     this.crop_selected = false;
-                    this.rectangle1.Visibility = Visibility.Hidden;
+                    this.cropRectangle.Visibility = Visibility.Hidden;
                     this.cropStudyButton.Cursor = System.Windows.Input.Cursors.Arrow;
                     this.lensButton.Cursor = System.Windows.Input.Cursors.Arrow;
                     this.saveButton.Cursor = System.Windows.Input.Cursors.Arrow;
@@ -2296,7 +2293,7 @@ namespace Valnotor
                     if (this.crop_start_x == this.crop_end_x && this.crop_start_y == this.crop_end_y)
                     {
                         this.crop_selected = false;
-                        this.rectangle1.Visibility = Visibility.Hidden;
+                        this.cropRectangle.Visibility = Visibility.Hidden;
                         this.cropStudyButton.Cursor = System.Windows.Input.Cursors.Arrow;
                         this.lensButton.Cursor = System.Windows.Input.Cursors.Arrow;
                         this.saveButton.Cursor = System.Windows.Input.Cursors.Arrow;
@@ -2311,7 +2308,7 @@ namespace Valnotor
                     if (this.crop_start_x != this.crop_end_x && this.crop_start_y != this.crop_end_y)
                     {
                         this.crop_selected = true;
-                        this.rectangle1.Visibility = Visibility.Visible;
+                        this.cropRectangle.Visibility = Visibility.Visible;
                         this.cropStudyButton.Cursor = System.Windows.Input.Cursors.Hand;
                         this.lensButton.Cursor = System.Windows.Input.Cursors.Hand;
                         this.saveButton.Cursor = System.Windows.Input.Cursors.Hand;
@@ -2810,8 +2807,8 @@ namespace Valnotor
                             }
                     }
                     this.SetMouseCursor();
-                    this.crop_last_x = System.Convert.ToInt32(position_x);
-                    this.crop_last_y = System.Convert.ToInt32(position_y);
+                    this.crop_last_x = position_x;
+                    this.crop_last_y = position_y;
                 }
             }
         }
@@ -2948,7 +2945,7 @@ namespace Valnotor
             if (contentTitle != null)
                 Title = contentTitle;
         }
-        private void MenuVIdeoView(object sender, RoutedEventArgs e)
+        private void MenuVideoView(object sender, RoutedEventArgs e)
         {
             SetCurrentMenuView(0);
             isCameraVisible = true;
@@ -2979,11 +2976,11 @@ namespace Valnotor
             Title = memoryMaskControl.Title;
         }
 
-        private void MemoryMaskTitleChanged(string obj)
+        private void MemoryMaskTitleChanged(string title)
         {
             if (this.currentMenuView == 3)
             {
-                Title = obj;
+                Title = title;
             }
         }
         #endregion
@@ -3203,7 +3200,7 @@ namespace Valnotor
             switch (video_set_contrast_step)
             {
                 case -2:
-                    set_value = 00;
+                    set_value = 0;
                     break;
                 case -1:
                     set_value = 16;
@@ -3237,7 +3234,7 @@ namespace Valnotor
             switch (video_set_contrast_step)
             {
                 case -2:
-                    set_value = 00;
+                    set_value = 0;
                     break;
                 case -1:
                     set_value = 16;
@@ -3572,8 +3569,7 @@ namespace Valnotor
         }
         private void filter_time_end()
         {
-            long time_tmp = this.filter_time_stopwatch.ElapsedMilliseconds;
-            this.filter_time_slots[this.filter_time_slots_next] = time_tmp;
+            this.filter_time_slots[this.filter_time_slots_next] = this.filter_time_stopwatch.ElapsedMilliseconds;
             this.filter_time_slots_next = filter_time_slots_idx_inc(filter_time_slots_next);
             this.filter_time_stopwatch.Stop();
         }
@@ -3647,12 +3643,12 @@ namespace Valnotor
         {
             if (!ini.KeyExists("window_location", "config")) return;
 
-            string[] window_size = ini.Read("window_location", "config").Split(',');
+            string[] window_location = ini.Read("window_location", "config").Split(',');
 
-            if (window_size.Length != 2) return;
+            if (window_location.Length != 2) return;
 
-            int top = int.Parse(window_size[0]);
-            int left = int.Parse(window_size[1]);
+            int top = int.Parse(window_location[0]);
+            int left = int.Parse(window_location[1]);
 
             if (top > 0 && left > 0)
             {
@@ -3742,8 +3738,7 @@ namespace Valnotor
             string TEST_camera_idx_str = ini.Read("TEST_camera_idx", "config");
             try
             {
-                int test_camera_idx = int.Parse(TEST_camera_idx_str);
-                this.TEST_camera_idx = test_camera_idx;
+                this.TEST_camera_idx = int.Parse(TEST_camera_idx_str);
             }
             catch { }
             trace("[INI] Test Camera Index = " + this.TEST_camera_idx);
@@ -3867,8 +3862,8 @@ namespace Valnotor
             // at most 31 kept.
             var serilog = new Serilog.LoggerConfiguration().Enrich
                 .WithExceptionDetails().WriteTo
-                .File(new Serilog.Formatting.Json.JsonFormatter(null, true, null), "Exception.txt", Serilog.Events.LogEventLevel.Verbose
-                , 1073741824, null, false, false, null, Serilog.RollingInterval.Infinite, false, 31, null, null, null).CreateLogger();
+                .File(new Serilog.Formatting.Json.JsonFormatter(renderMessage: true), "Exception.txt",
+                    fileSizeLimitBytes: 1073741824, retainedFileCountLimit: 31).CreateLogger();
 
             Trace.log.Error(e.ExceptionObject as Exception, "Exception");
             serilog.Error(e.ExceptionObject as Exception, "Exception");

@@ -499,7 +499,7 @@ namespace Valnotor
             // JSON Body
             System.Buffer.BlockCopy(json_bytes, 0, buffer, idx, json_len);
             idx += json_len;
-            buffer[idx] = (byte)0;
+            buffer[idx] = 0;
             json_len += 1;
 
             return PDU_HEADER_LEN + json_len;

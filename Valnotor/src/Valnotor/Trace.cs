@@ -15,14 +15,13 @@ namespace Valnotor
 
         public static void init()
         {
-            string myappdata = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             // The relative path puts log.txt in the current working directory. The size limit is 1
             // GiB, and shared: false means only one process can write the file.
             log = new LoggerConfiguration().WriteTo.File(
                 "log.txt",
                 outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}",
                 encoding: null,
-                fileSizeLimitBytes: 1024 * 1024 * (1024),
+                fileSizeLimitBytes: 1024 * 1024 * 1024,
                 retainedFileCountLimit: 31,
                 shared: false)
                 .CreateLogger();
