@@ -1,8 +1,5 @@
 using EmotionPlayer.Controls;
 using System;
-using System.CodeDom.Compiler;
-using System.Diagnostics.CodeAnalysis;
-using System.Windows.Markup;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -51,8 +48,8 @@ namespace EmotionPlayer
 
             // The true argument delivers the press even when the slider has already marked it
             // handled, so drags are still seen.
-            slider.AddHandler(PreviewMouseLeftButtonDownEvent, new RoutedEventHandler((slider, args) => { isSliderCatched = true; }), true);
-            volSlider.AddHandler(PreviewMouseLeftButtonDownEvent, new RoutedEventHandler((volSlider, args) => { isVolSliderCatched = true; }), true);
+            slider.AddHandler(PreviewMouseLeftButtonDownEvent, new RoutedEventHandler((sender, args) => { isSliderCatched = true; }), true);
+            volSlider.AddHandler(PreviewMouseLeftButtonDownEvent, new RoutedEventHandler((sender, args) => { isVolSliderCatched = true; }), true);
 
             volpath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "Valnotor", "volume");
 
@@ -288,7 +285,7 @@ namespace EmotionPlayer
 
         public void Skip(int delta)
         {
-            // While an arrow key is held, the timeline stops following playback; Window_KeyUp
+            // While an arrow key is held, the timeline stops following playback; Player_KeyUp
             // applies the new position and clears the flag.
             if (!isSliderKeyCatch)
             {
@@ -412,7 +409,7 @@ namespace EmotionPlayer
         /// </summary>
         private void volSlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) { SetIsMuted(false); }
 
-        private void Window_KeyUp(object sender, KeyEventArgs e)
+        private void Player_KeyUp(object sender, KeyEventArgs e)
         {
             switch (e.Key)
             {
@@ -425,7 +422,7 @@ namespace EmotionPlayer
             }
         }
 
-        private void Button_Click_3(object sender, RoutedEventArgs e) { SwitchMute(); }
+        private void volButt_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) { SwitchMute(); }
 
         public void Dispose()
         {
