@@ -103,8 +103,8 @@ namespace Say
             // Reserved device names count with any extension, so "con.txt" is rejected like "CON".
             var filename = name.Split('.')[0];
             var startWord = filename.ToUpper();
-            var winodwsFilenames = new string[] { "CON", "PRN", "AUX", "NUL" };
-            if (winodwsFilenames.Any(x => x == startWord)) return false;
+            var windowsFilenames = new string[] { "CON", "PRN", "AUX", "NUL" };
+            if (windowsFilenames.Any(x => x == startWord)) return false;
             // COM and LPT followed by one digit are also reserved device names.
             if(startWord.Length == 4 && '0' <= startWord[3] && startWord[3] <= '9')
             {

@@ -26,10 +26,10 @@ namespace Say
         }
         private void OnAddButtonClick(object sender, RoutedEventArgs e)
         {
-            var b = new FavoriteDialog();
-            if (b.ShowDialog() == true)
+            var dialog = new FavoriteDialog();
+            if (dialog.ShowDialog() == true)
             {
-                AddFavorite(b.BookmarkLink);
+                AddFavorite(dialog.BookmarkLink);
             }
         }
         private void AddFavorite(BookmarkLink bl)
@@ -59,10 +59,10 @@ namespace Say
         }
         public void Read()
         {
-            BookmarkFolder bf = new BookmarkFolder();
-            using (var outputStream = File.OpenRead(savePath))
+            BookmarkFolder bf;
+            using (var inputStream = File.OpenRead(savePath))
             {
-                bf = new NetscapeBookmarksReader().Read(outputStream);
+                bf = new NetscapeBookmarksReader().Read(inputStream);
             }
             // Only links are shown; other items, such as folders, are skipped.
             foreach (var item in bf.AllItems.OfType<BookmarkLink>())

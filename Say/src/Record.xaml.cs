@@ -175,8 +175,8 @@ namespace Say {
         private void SampleAggregator_MaximumCalculated(object sender, MaxSampleEventArgs e) {
             // Each peak from the sampler advances the countdown, so the highlight moves at the
             // sampler's rate.
-            _ = this.Dispatcher.Invoke(delegate {
-                return TimeLeft = actualReadingTime - recorder.RecordedTime;
+            this.Dispatcher.Invoke(() => {
+                TimeLeft = actualReadingTime - recorder.RecordedTime;
             });
         }
 

@@ -69,15 +69,15 @@ namespace Say
                     return markers;
                 }
 
-                var keyValuePairString = file.Tag.TitleSort.Split(';');
+                var markerStrings = file.Tag.TitleSort.Split(';');
                 // The loop stops one short of the last piece because text written by WriteMarkers
                 // always ends with a semicolon, so the final piece is empty; "3;7;" splits into
                 // "3", "7", "".
-                for (int i = 0; i < keyValuePairString.Length - 1; i++)
+                for (int i = 0; i < markerStrings.Length - 1; i++)
                 {
                     int marker;
                     // Pieces that are not integers are skipped instead of failing the whole read.
-                    if (int.TryParse(keyValuePairString[i], out marker))
+                    if (int.TryParse(markerStrings[i], out marker))
                     {
                         markers.Add(marker);
                     }

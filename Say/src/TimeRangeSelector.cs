@@ -84,18 +84,18 @@ namespace Say
         private void markerSpanRadioButton_Checked(object sender, RoutedEventArgs e)
         {
             // The radio button's Tag must hold an integer count of seconds, or parsing throws.
-            var asi = int.Parse(((RadioButton)sender).Tag.ToString());
-            margin = TimeSpan.FromSeconds(asi);
+            var seconds = int.Parse(((RadioButton)sender).Tag.ToString());
+            margin = TimeSpan.FromSeconds(seconds);
             // Changing the width while a marker is selected reports the new range at once.
             UpdateTimeRange();
         }
 
-        private void OnSelectionChanged(int obj)
+        private void OnSelectionChanged(int second)
         {
-            // A negative index means nothing is selected, and subscribers receive null.
-            if (obj >= 0)
+            // A negative second means nothing is selected, and subscribers receive null.
+            if (second >= 0)
             {
-                mid = TimeSpan.FromSeconds(obj);
+                mid = TimeSpan.FromSeconds(second);
                 isSelected = true;
                 UpdateTimeRange();
             }
